@@ -106,3 +106,7 @@ public sealed class Updater
         }
     }
 }
+
+/// The release feed at Updater.Feed; Velopack checks each downloaded package against the
+/// SHA256 that the feed lists for it.
+public sealed class SignedFeedSource() : SimpleWebSource(Updater.Feed);
