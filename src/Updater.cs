@@ -1,7 +1,4 @@
-using System.Net.Http;
-using System.Text.Json;
 using Velopack;
-using Velopack.Locators;
 using Velopack.Sources;
 
 namespace ReArena;
